@@ -15,12 +15,13 @@ namespace TORREBEX.Update
                                         MessageBoxIcon icon,
                                         Action dialogShownAction,
                                         Boolean useMnemonic,
-                                        int countDown = 0)
+                                        int countDown = 0,
+                                        IWin32Window owner = null)
         {
             // A new form is built on every call, and countDown is passed through unchanged, which
             // is 0 when the caller omits it.
             var dlg = new MessageBoxForm(text, caption, buttons, icon, dialogShownAction, useMnemonic, countDown);
-            return dlg.ShowDialog();
+            return dlg.ShowDialog(owner);
         }
     }
 }

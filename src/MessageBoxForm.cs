@@ -716,9 +716,9 @@ namespace TORREBEX.Update
         /// only when the call is made through a MessageBoxForm reference. Example: closing a
         /// YesNoCancel box by the user yields Cancel.
         /// </summary>
-        public DialogResult ShowDialog()
+        public DialogResult ShowDialog(IWin32Window owner = null)
         {
-            DialogResult dialogResult = base.ShowDialog();
+            DialogResult dialogResult = base.ShowDialog(owner);
             if (isUserClosed)
             {
                 return defaultResult;

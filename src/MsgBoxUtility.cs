@@ -59,9 +59,10 @@ namespace TORREBEX.Update
         /// 弹出错误框
         /// </summary>
         /// <param name="message">错误信息</param>
-        public static DialogResult ShowError(string message, Action dialogShownAction = null, bool useMnemonic = false)
+        /// <param name="owner">显示在该窗口之上</param>
+        public static DialogResult ShowError(string message, Action dialogShownAction = null, bool useMnemonic = false, IWin32Window owner = null)
         {
-            return HSMessageBox.Show(message, Properties.Resources.ShowError, MessageBoxButtons.OK, MessageBoxIcon.Error, dialogShownAction, useMnemonic);
+            return HSMessageBox.Show(message, Properties.Resources.ShowError, MessageBoxButtons.OK, MessageBoxIcon.Error, dialogShownAction, useMnemonic, 0, owner);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace TORREBEX.Update
         IT2DataHandler t2 = null;
         T2FileUpdater updater = null;
         /// <summary>
-        /// This is true only when the internal constructor created the connection. Dispose
+        /// This is true only when the config-file constructor created the connection. Dispose
         /// therefore closes only connections this class opened and leaves caller-owned ones open.
         /// </summary>
         bool ownConn = false;
@@ -64,7 +64,7 @@ namespace TORREBEX.Update
         /// A connect failure is logged and rethrown; on success InitT2Updater creates the file
         /// updater.
         /// </summary>
-        internal Updater(string configFile)
+        public Updater(string configFile)
         {
             string methodName = "TORREBEX.Update.Updater.AutoUpdater(string)";
             string strLog = String.Empty;
@@ -280,6 +280,13 @@ namespace TORREBEX.Update
             string strLog = string.Empty;
 
             string methodName = module + "Updater.Restart(string, string, string, string)";
+
+            //先升级更新管理工具
+            string relativePath;
+            if (NeedUpdateManagerTool(umFilename, out relativePath))
+            {
+                UpdateManagerTool(relativePath, umFilename);
+            }
             // Application.StartupPath has no trailing separator, so one is added before the tool
             // file name is appended.
             string baseDir = Application.StartupPath;

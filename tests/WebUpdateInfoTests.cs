@@ -1,0 +1,28 @@
+using System.IO;
+using TORREBEX.Update;
+using Xunit;
+
+namespace TORREBEX.Update.Tests
+{
+    public class WebUpdateInfoTests
+    {
+        [Fact]
+        public void FileListReadsBackWhatWasWritten()
+        {
+            var info = new WebUpdateInfo { UpdateMode = FileUpdateMode.Force };
+            info.Files.Add(new WebUpdateFileInfo { FileId = 1, FileName = "a.dll", FileMd5 = "AB", FileSize = 3 });
+            info.Files.Add(new WebUpdateFileInfo { FileId = 2, FileName = "b.dll", SubPath = "lib\\", Status = FileStatus.Delete });
+
+            string xml = WebFileUpdater.EncodeFlieList(info);
+            WebUpdateInfo back = new WebFileUpdater().GetUpdateInfo(xml);
+
+            Assert.Equal(info.Serialize(), xml);
+            Assert.Contains("<FileMD5>AB</FileMD5>", xml);
+            Assert.Contains("<FileStatus>Delete</FileStatus>", xml);
+            Assert.Equal(FileUpdateMode.Force, back.UpdateMode);
+            Assert.Equal(new[] { "a.dll", "b.dll" }, back.Files.ConvertAll(f => f.FileName));
+            Assert.Equal("lib\\", back.Files[1].SubPath);
+            Assert.Equal(FileStatus.Delete, back.Files[1].Status);
+        }
+    }
+}
