@@ -323,6 +323,11 @@ namespace TORREBEX.Update
 
             string strParam = string.Format("{0} {1} {2} {3} {4}",
                         language, savePath, scanPath, exepath, logDir);
+            // mono 按 shell 规则解析参数, '\' 需要转义
+            if (Path.DirectorySeparatorChar == '/')
+            {
+                strParam = strParam.Replace("\\", "\\\\");
+            }
 
             string fileName = Path.GetFileNameWithoutExtension(AppExepath);
 

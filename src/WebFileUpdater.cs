@@ -433,6 +433,9 @@ namespace TORREBEX.Update
 
             string arguments = string.Format("{0} {1} {2} {3} {4}",
                                              language, downloadFilePath, workingPath, appExePath, logDir);
+            // mono 按 shell 规则解析参数, '\' 需要转义
+            if (Path.DirectorySeparatorChar == '/')
+                arguments = arguments.Replace("\\", "\\\\");
 
             string appName = Path.GetFileNameWithoutExtension(AppExePath);
             Process[] processList = Process.GetProcessesByName(appName);

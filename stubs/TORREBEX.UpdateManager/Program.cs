@@ -39,10 +39,10 @@ namespace TORREBEX.UpdateManager
                     copied++;
                 }
             }
-            Directory.CreateDirectory(logDir);
-            File.AppendAllText(Path.Combine(logDir, "UpdateManager.log"), string.Format("{0:yyyy-MM-dd HH:mm:ss} [{1}] 从 {2} 复制 {3} 个文件到 {4}, 重启 {5}{6}",
-                DateTime.Now, args[0], stagedPath, copied, appPath, exePath, Environment.NewLine));
             Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = false, WorkingDirectory = appPath });
+            Directory.CreateDirectory(logDir);
+            File.AppendAllText(Path.Combine(logDir, "UpdateManager.log"), string.Format("{0:yyyy-MM-dd HH:mm:ss} [{1}] 从 {2} 复制 {3} 个文件到 {4}, 已重启 {5}{6}",
+                DateTime.Now, args[0], stagedPath, copied, appPath, exePath, Environment.NewLine));
             return 0;
         }
 
