@@ -24,5 +24,17 @@ namespace TORREBEX.Update.Tests
             Assert.Equal("lib\\", back.Files[1].SubPath);
             Assert.Equal(FileStatus.Delete, back.Files[1].Status);
         }
+
+        [Fact]
+        public void Md5IsUpperHexAndEmptyForAMissingFile()
+        {
+            using (var dir = new TempDir())
+            {
+                string file = dir.Write("a.txt", "abc");
+
+                Assert.Equal("900150983CD24FB0D6963F7D28E17F72", WebFileUpdater.CalcFileMd5(file));
+                Assert.Equal("", WebFileUpdater.CalcFileMd5(file + ".none"));
+            }
+        }
     }
 }
