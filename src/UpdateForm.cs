@@ -125,6 +125,11 @@ namespace TORREBEX.Update
         /// </summary>
         private bool isPaused = false;//是否是出现系统故障
         /// <summary>
+        /// The result that the close refused for the T2 cancel carried; the refusal clears
+        /// DialogResult, so updater_OnCanceld closes with this one.
+        /// </summary>
+        private DialogResult canceldResult = DialogResult.None;
+        /// <summary>
         /// Thread that shows the retry question; kept so that a newer question or CancelClose can
         /// abort one still waiting.
         /// </summary>
@@ -258,8 +263,9 @@ namespace TORREBEX.Update
         }
 
         /// <summary>
-        /// Re-posts itself with BeginInvoke so the raising thread does not wait, then closes;
-        /// FormClosing then sees isCanceld already set and clears the updater's files.
+        /// Re-posts itself with BeginInvoke so the raising thread does not wait, then closes with
+        /// the result of the refused close; FormClosing then sees isCanceld already set and clears
+        /// the updater's files.
         /// </summary>
         void updater_OnCanceld()
         {
@@ -268,6 +274,7 @@ namespace TORREBEX.Update
                 BeginInvoke(new Action(updater_OnCanceld));
                 return;
             }
+            this.DialogResult = canceldResult;
             this.Close();
         }
         #region 公有方法
@@ -1032,6 +1039,7 @@ namespace TORREBEX.Update
                 if (!isCanceld)
                 {
                     isCanceld = true;
+                    canceldResult = this.DialogResult;
                     try
                     {
                         T2Updater.CancelUpdateFile();

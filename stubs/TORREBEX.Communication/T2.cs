@@ -358,7 +358,7 @@ namespace TORREBEX.Communication
                         RaiseProgress(100, done * 100 / files.Count);
                     }
                 }
-                catch (IOException)
+                catch (Exception)
                 {
                     RaiseProgress(ErrorCopyFile, allFileProgress);
                 }
