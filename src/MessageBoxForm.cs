@@ -599,8 +599,9 @@ namespace TORREBEX.Update
         private bool isUserClosed;
         private void MessageBoxForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // mono 对按钮设置 DialogResult 引起的关闭也报 UserClosing, 只有关闭窗口时结果才是 Cancel
-            isUserClosed = e.CloseReason == CloseReason.UserClosing && DialogResult == DialogResult.Cancel;
+            // mono 对按钮设置 DialogResult 引起的关闭也报 UserClosing, 关闭窗口时结果为 None 或 Cancel
+            isUserClosed = e.CloseReason == CloseReason.UserClosing
+                && (DialogResult == DialogResult.None || DialogResult == DialogResult.Cancel);
             // The callback runs on every close, whatever the reason, before ShowDialog returns.
             if (_dialogShownAction != null)
             {
