@@ -448,9 +448,9 @@ namespace TORREBEX.Update
         }
 
         /// <summary>
-        /// From a worker thread it waits a second and re-posts itself. On the UI thread it stores
-        /// the result; OK disables every button and asks the finish question on a new thread, while
-        /// Abort leaves only Cancel enabled.
+        /// From a worker thread it waits a second and re-posts itself. On the UI thread OK disables
+        /// every button and asks the finish question on a new thread, which closes through
+        /// DoneClose; any other result is stored, and Abort leaves only Cancel enabled.
         /// </summary>
         private void UpdateDone(DialogResult result, int errorNo = 0)
         {
@@ -463,8 +463,12 @@ namespace TORREBEX.Update
                 return;
             }
 
-            this.DialogResult = result;
-            if (this.DialogResult == DialogResult.OK)
+            // OK 由 DoneClose 设置: mono 设置 DialogResult 时立即关闭模式窗体, 提问结束前窗体须保持打开
+            if (result != DialogResult.OK)
+            {
+                this.DialogResult = result;
+            }
+            if (result == DialogResult.OK)
             {
                 this.btnUpdate.Enabled = false;
                 this.btnHide.Enabled = false;
@@ -505,7 +509,7 @@ namespace TORREBEX.Update
                     this._flashWindow = false;
                 })).Start();
             }
-            else if (this.DialogResult == DialogResult.Abort)
+            else if (result == DialogResult.Abort)
             {
                 this.btnUpdate.Enabled = false;
                 this.btnHide.Enabled = false;

@@ -99,7 +99,7 @@ namespace TORREBEX.Update.Tests
         [Fact]
         public void UpdateDownloadsDeletesAndEndsWithOk()
         {
-            using (new Settings("restart_countdown", "-1"))
+            using (new Settings("restart_countdown", "1"))
             using (var server = new TempDir())
             using (var work = new TempDir())
             {
@@ -118,8 +118,11 @@ namespace TORREBEX.Update.Tests
                         f.Text + "|" + Ui.Get<Control>(f, "btnCancel").Visible + "|" + string.Join(",",
                         ((UpdateForm)f).DGV.DGV.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["fProgressColumn"].Value + " " + r.Cells["fStateColumn"].Value)));
 
+                    var question = Ui.OnMessageBox(f => Ui.Text(f, "lblMessage") + " " + Application.OpenForms.OfType<UpdateForm>().Single().Visible);
+
                     updater.Update("zh-CN");
 
+                    Assert.Equal("更新完成，是否立即重启程序？ True", question.Result);
                     Assert.Equal("测试更新|False|100 下载完成,100 下载完成,100 下载完成", shown.Result);
                     Assert.Contains("1:文件已存在", texts);
                     Assert.Equal("v2 b", work.Read("UpdateFiles/sub/b.txt"));
