@@ -9,6 +9,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using TORREBEX.Communication;
 using TORREBEX.Update;
 
 namespace Setup
@@ -40,6 +41,11 @@ namespace Setup
                 }
             }
             catch (UpgradeException ex)
+            {
+                Console.WriteLine(ex.ToShortString());
+                return 1;
+            }
+            catch (T2CommunicationException ex)
             {
                 Console.WriteLine(ex.ToShortString());
                 return 1;
