@@ -72,6 +72,18 @@ namespace TORREBEX.Update.Tests
             }, seconds);
         }
 
+        /// <summary>
+        /// Clicks Cancel of the next update dialog.
+        /// </summary>
+        public static Task<int> CancelUpdate()
+        {
+            return OnForm(f => f is UpdateForm, f =>
+            {
+                Get<Button>(f, "btnCancel").PerformClick();
+                return 0;
+            });
+        }
+
         public static T Get<T>(Control parent, string name) where T : Control
         {
             return (T)parent.Controls.Find(name, true).Single();
@@ -280,7 +292,8 @@ namespace TORREBEX.Update.Tests
         }
 
         /// <summary>
-        /// Copies what a client program needs into folder: the library, the stand-ins and Setup.exe.
+        /// Copies what a client program needs into folder: the library, the stand-ins and Setup.exe,
+        /// set to begin at once and to restart without asking.
         /// </summary>
         public static void Install(string folder)
         {
@@ -292,6 +305,8 @@ namespace TORREBEX.Update.Tests
                     File.Copy(file, System.IO.Path.Combine(folder, name), true);
                 }
             }
+            File.WriteAllText(System.IO.Path.Combine(folder, "Setup.exe.config"), "<configuration><appSettings><add key=\"auto_begin\" value=\"true\"/>" +
+                "<add key=\"restart_countdown\" value=\"-1\"/></appSettings></configuration>");
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 30)

@@ -198,7 +198,7 @@ namespace TORREBEX.Update.Tests
             {
                 string config = Site(root);
                 root.Write("store/a.txt", "v2");
-                Ui.OnForm(f => f is UpdateForm, f => { Ui.Get<Button>(f, "btnCancel").PerformClick(); return 0; });
+                Ui.CancelUpdate();
                 using (var updater = new Updater(config))
                 {
                     Assert.Equal(1, Assert.Throws<UpgradeException>(() => Update(updater, Path.Combine(root.Path, "app"))).ErrorNo);
@@ -217,8 +217,6 @@ namespace TORREBEX.Update.Tests
                 File.Move(Path.Combine(app, "TORREBEX.UpdateManager.exe"), Path.Combine(root.Path, "store", "TORREBEX.UpdateManager.exe"));
                 root.Write("store/ICSharpCode.SharpZipLib.dll", "zip");
                 root.Write("store/lib/b.txt", "v2");
-                File.WriteAllText(Path.Combine(app, "Setup.exe.config"), "<configuration><appSettings><add key=\"auto_begin\" value=\"true\"/>" +
-                    "<add key=\"restart_countdown\" value=\"-1\"/></appSettings></configuration>");
                 Directory.CreateDirectory(Path.Combine(root.Path, "other"));
 
                 using (var running = Mono.StartApp(root.Path))

@@ -143,7 +143,7 @@ namespace TORREBEX.Update.Tests
                 using (var http = new HttpServer(server.Path))
                 {
                     WebFileUpdater updater = Check(http.Url, work.Path);
-                    Ui.OnForm(f => f is UpdateForm, f => { Ui.Get<Button>(f, "btnCancel").PerformClick(); return 0; });
+                    Ui.CancelUpdate();
 
                     var ex = Assert.Throws<UpgradeException>(() => updater.Update("zh-CN"));
 
@@ -167,7 +167,7 @@ namespace TORREBEX.Update.Tests
                     var texts = new List<string>();
                     updater.ProgressChanged += (s, e) => texts.Add(e.ErrorInfo);
                     var box = Ui.Answer("btnOK", 60);
-                    box.ContinueWith(t => Ui.OnForm(f => f is UpdateForm, f => { Ui.Get<Button>(f, "btnCancel").PerformClick(); return 0; }));
+                    box.ContinueWith(t => Ui.CancelUpdate());
 
                     Assert.Equal(1, Assert.Throws<UpgradeException>(() => updater.Update("zh-CN")).ErrorNo);
 
@@ -192,7 +192,7 @@ namespace TORREBEX.Update.Tests
                 {
                     WebFileUpdater updater = Check(http.Url, work.Path);
                     var box = Ui.Answer("btnOK", 60);
-                    box.ContinueWith(t => Ui.OnForm(f => f is UpdateForm, f => { Ui.Get<Button>(f, "btnCancel").PerformClick(); return 0; }));
+                    box.ContinueWith(t => Ui.CancelUpdate());
 
                     Assert.Equal(1, Assert.Throws<UpgradeException>(() => updater.Update("zh-CN")).ErrorNo);
 
@@ -246,8 +246,6 @@ namespace TORREBEX.Update.Tests
                 server.Write("ICSharpCode.SharpZipLib.dll", "zip");
                 server.Write("sub/b.txt", "v2");
                 Publish(server.Path, FileUpdateMode.Normal);
-                File.WriteAllText(Path.Combine(app, "Setup.exe.config"), "<configuration><appSettings><add key=\"auto_begin\" value=\"true\"/>" +
-                    "<add key=\"restart_countdown\" value=\"-1\"/></appSettings></configuration>");
 
                 using (var http = new HttpServer(server.Path))
                 using (var running = Mono.StartApp(root.Path))
