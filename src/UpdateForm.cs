@@ -729,9 +729,8 @@ namespace TORREBEX.Update
             if (this.UpdateMode == UpdateMode.T2)
             {
                 needUpdateFilelist.Clear();
-                int index = 0;
                 // The first deleteFilelist.Count rows are delete rows and are skipped; each
-                // checked row after them takes the next entry from updateFilelist.
+                // checked row after them takes its own entry from updateFilelist.
                 for (int i = 0; i < dgvFileList.RowCount; i++)
                 {
                     //无需删除的文件
@@ -742,7 +741,7 @@ namespace TORREBEX.Update
                          (row.Cells["checkColumn"] as DataGridViewCheckBoxCell);
                         if ((bool)checkcell.Value)
                         {
-                            needUpdateFilelist.Add(updateFilelist[index++]);
+                            needUpdateFilelist.Add(updateFilelist[i - deleteFilelist.Count]);
                         }
                     }
                 }

@@ -124,7 +124,7 @@ namespace TORREBEX.Update.Tests
                 {
                     var form = (UpdateForm)f;
                     string rows = string.Join(",", Enumerable.Range(0, form.DGV.RowCount).Select(i => Row(form, i)));
-                    form.DGV.DGV["checkColumn", 3].Value = false;
+                    form.DGV.DGV["checkColumn", 2].Value = false;
                     Ui.Get<Button>(f, "btnUpdate").PerformClick();
                     return rows;
                 });
@@ -137,9 +137,9 @@ namespace TORREBEX.Update.Tests
                 }
 
                 Assert.Equal("old.txt 等待删除,testhost.net48.exe 等待删除,a.txt 等待下载,b.txt 等待下载", listed.Result);
-                Assert.Equal("old.txt 删除完成,testhost.net48.exe 退出后删除,a.txt 下载完成,b.txt 等待下载", done.Result);
-                Assert.Equal("v2", root.Read("app/filestore/HSUpdate/a.txt"));
-                Assert.Null(root.Read("app/filestore/HSUpdate/b.txt"));
+                Assert.Equal("old.txt 删除完成,testhost.net48.exe 退出后删除,a.txt 等待下载,b.txt 下载完成", done.Result);
+                Assert.Null(root.Read("app/filestore/HSUpdate/a.txt"));
+                Assert.Equal("v2", root.Read("app/filestore/HSUpdate/b.txt"));
                 Assert.Null(root.Read("app/old.txt"));
                 Assert.Equal("testhost.net48.exe\n", root.Read("app/UCF_LaterDeleteFilelist.dat"));
             }
