@@ -125,8 +125,8 @@ namespace TORREBEX.Update
         /// </summary>
         private bool isPaused = false;//是否是出现系统故障
         /// <summary>
-        /// The result that the close refused for the T2 cancel carried; the refusal clears
-        /// DialogResult, so updater_OnCanceld closes with this one.
+        /// The result that the close refused for the T2 cancel carried, or Abort kept by a system
+        /// error before it; the refusal clears DialogResult, so updater_OnCanceld closes with this one.
         /// </summary>
         private DialogResult canceldResult = DialogResult.None;
         /// <summary>
@@ -612,8 +612,8 @@ namespace TORREBEX.Update
 
         /// <summary>
         /// On a worker thread it sets isPaused before the synchronous Invoke, so callbacks arriving
-        /// meanwhile return early. On the UI thread it sets Abort, leaves only Cancel enabled,
-        /// flashes, and asks whether to close.
+        /// meanwhile return early. On the UI thread it keeps Abort as the result the cancelling close
+        /// carries, leaves only Cancel enabled, flashes, and asks whether to close.
         /// </summary>
         private void OccurSystemError(int errorNo, string errorInfo)
         {
@@ -627,7 +627,8 @@ namespace TORREBEX.Update
             btnUpdate.Enabled = false;
             btnHide.Enabled = false;
             btnCancel.Enabled = true;
-            DialogResult = DialogResult.Abort;
+            // 不设置 DialogResult: mono 设置时立即关闭模式窗体, 选"否"时窗体须保持打开
+            canceldResult = DialogResult.Abort;
 
             this._flashWindow = true;
             FlashWindow(this.Handle, true);
@@ -1042,7 +1043,10 @@ namespace TORREBEX.Update
                 if (!isCanceld)
                 {
                     isCanceld = true;
-                    canceldResult = this.DialogResult;
+                    if (canceldResult == DialogResult.None)
+                    {
+                        canceldResult = this.DialogResult;
+                    }
                     try
                     {
                         T2Updater.CancelUpdateFile();

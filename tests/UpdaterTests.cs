@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using TORREBEX.Communication;
 using Xunit;
@@ -175,6 +177,7 @@ namespace TORREBEX.Update.Tests
         [Fact]
         public void AStoreThatIsGoneShowsTheSystemErrorBox()
         {
+            foreach (string answer in new[] { "btnYes", "btnNo" })
             using (var root = new TempDir())
             {
                 string config = Site(root);
@@ -182,10 +185,23 @@ namespace TORREBEX.Update.Tests
                 using (var updater = new Updater(config))
                 {
                     Directory.Delete(Path.Combine(root.Path, "store"), true);
-                    var box = Ui.Answer("btnYes");
+                    var box = Ui.Answer(answer);
+                    // 否 leaves the dialog open, with only Cancel enabled, until the user cancels it.
+                    var left = Task.Run(() =>
+                    {
+                        box.Wait();
+                        Thread.Sleep(2000);
+                        return answer == "btnYes" ? "" : Ui.OnForm(f => f is UpdateForm, f =>
+                        {
+                            string enabled = string.Join(" ", new[] { "btnUpdate", "btnHide", "btnCancel" }.Select(b => Ui.Get<Button>(f, b).Enabled));
+                            Ui.Get<Button>(f, "btnCancel").PerformClick();
+                            return enabled;
+                        }, 5).Result;
+                    });
 
-                    Assert.Throws<UpgradeException>(() => Update(updater, Path.Combine(root.Path, "app")));
+                    Assert.Equal(5, Assert.Throws<UpgradeException>(() => Update(updater, Path.Combine(root.Path, "app"))).ErrorNo);
                     Assert.StartsWith("错误|发生系统故障，是否退出更新？\r\n系统故障: 文件存储不可用", box.Result);
+                    Assert.Equal(answer == "btnYes" ? "" : "False False True", left.Result);
                 }
             }
         }
