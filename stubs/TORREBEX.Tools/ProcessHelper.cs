@@ -31,10 +31,20 @@ namespace TORREBEX.Tools
             foreach (Process p in Process.GetProcesses())
             {
                 string exePath = GetExePath(p);
+                string name;
+                try
+                {
+                    name = string.IsNullOrEmpty(exePath) ? p.ProcessName : Path.GetFileName(exePath);
+                }
+                catch (InvalidOperationException)
+                {
+                    // 列出之后已结束的进程
+                    continue;
+                }
                 infos.Add(new UcfProcessInfo
                 {
                     ProcessId = p.Id,
-                    ProcessName = string.IsNullOrEmpty(exePath) ? p.ProcessName : Path.GetFileName(exePath),
+                    ProcessName = name,
                     ExePath = exePath,
                 });
             }
