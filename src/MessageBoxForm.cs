@@ -504,11 +504,11 @@ namespace TORREBEX.Update
                         msglst.Add(messagelist[i].Key);
                     }
 
-                    // Once more than 20 display lines have built up, the list is trimmed, an
-                    // ellipsis line is appended and the remaining source lines are skipped.
+                    // Once more than 20 display lines have built up, the list is trimmed to the
+                    // first 20, an ellipsis line is appended and the remaining source lines are skipped.
                     if (msglst.Count > 20)
                     {
-                        msglst.RemoveRange(10, msglst.Count - 20);
+                        msglst.RemoveRange(20, msglst.Count - 20);
                         msglst.Add("......");
                         break;
                     }

@@ -98,8 +98,7 @@ namespace TORREBEX.Update.Tests
             string[] empty = Show(() => MsgBoxUtility.ShowTips("  "), measure).Item2.Split('|');
 
             Assert.Equal(new[] { "True", "False", new string('x', 68) + "\r\n" + new string('x', 68) + "\r\n" + new string('x', 14) }, split);
-            string[] lines = cut[2].Split(new[] { "\r\n" }, StringSplitOptions.None);
-            Assert.Equal(new[] { "line1", "line10", "......" }, new[] { lines[0], lines[9], lines.Last() });
+            Assert.Equal(string.Join("\r\n", Enumerable.Range(1, 20).Select(i => "line" + i)) + "\r\n......", cut[2]);
             Assert.Equal(new[] { "True", "True", "" }, empty);
         }
 
