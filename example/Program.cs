@@ -76,6 +76,9 @@ namespace Setup
                     SubPath = subPath,
                     FileSize = new FileInfo(file).Length,
                     FileMd5 = WebFileUpdater.CalcFileMd5(file),
+                    CreationTime = File.GetCreationTime(file),
+                    LastWriteTime = File.GetLastWriteTime(file),
+                    LastAccessTime = File.GetLastAccessTime(file),
                 });
             }
             File.WriteAllText(Path.Combine(root, "filelist.xml"), WebFileUpdater.EncodeFlieList(info));
