@@ -16,7 +16,7 @@ namespace TORREBEX.Update.Tests
                 var seen = Ui.OnForm(f => f is UpdateForm, f =>
                 {
                     var icon = (NotifyIcon)typeof(UpdateForm).GetField("ntiTaskIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-                    string state = f.TopMost + " " + f.WindowState + " " + f.ShowInTaskbar + " " + icon.Visible;
+                    string state = f.TopMost + " " + f.WindowState + " " + f.ShowInTaskbar + " " + icon.Visible + " " + (icon.Icon != null);
                     Ui.Get<Button>(f, "btnHide").PerformClick();
                     state += " | " + f.ShowInTaskbar + " " + icon.Visible;
                     typeof(NotifyIcon).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -28,7 +28,7 @@ namespace TORREBEX.Update.Tests
 
                 Assert.Equal(1, Assert.Throws<UpgradeException>(() => updater.Update("zh-CN")).ErrorNo);
                 // Without a window manager the X server keeps the window as it is, so Minimized cannot be seen here.
-                Assert.Equal("True Normal True False | False True | Normal True", seen.Result);
+                Assert.Equal("True Normal True False True | False True | Normal True", seen.Result);
             }
         }
     }
