@@ -54,7 +54,7 @@ namespace Setup
             return 2;
         }
 
-        private static void Publish(string dir)
+        internal static void Publish(string dir)
         {
             string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var info = new WebUpdateInfo();

@@ -11,28 +11,17 @@ namespace TORREBEX.Update.Tests
     public class WebFileUpdaterTests
     {
         /// <summary>
-        /// Writes filelist.xml for the files under root, as a server side publishes a version.
+        /// Writes filelist.xml for the files under root through the example's publish, as a server
+        /// side publishes a version, then sets the mode and puts the extra entries first.
         /// </summary>
         internal static void Publish(string root, FileUpdateMode mode, params WebUpdateFileInfo[] extra)
         {
-            var info = new WebUpdateInfo { UpdateMode = mode };
-            info.Files.AddRange(extra);
-            int fileId = 0;
-            foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith("filelist.xml")).OrderBy(f => f))
-            {
-                string dir = Path.GetDirectoryName(file.Substring(root.Length + 1));
-                string sub = dir.Length > 0 ? dir + "\\" : "";
-                info.Files.Add(new WebUpdateFileInfo
-                {
-                    FileId = ++fileId,
-                    FileName = Path.GetFileName(file),
-                    FilePath = sub,
-                    SubPath = sub,
-                    FileSize = new FileInfo(file).Length,
-                    FileMd5 = WebFileUpdater.CalcFileMd5(file),
-                });
-            }
-            File.WriteAllText(Path.Combine(root, "filelist.xml"), WebFileUpdater.EncodeFlieList(info));
+            Setup.Program.Publish(root);
+            string list = Path.Combine(root, "filelist.xml");
+            WebUpdateInfo info = new WebFileUpdater().GetUpdateInfo(File.ReadAllText(list));
+            info.UpdateMode = mode;
+            info.Files.InsertRange(0, extra);
+            File.WriteAllText(list, WebFileUpdater.EncodeFlieList(info));
         }
 
         internal static WebUpdateFileInfo Entry(int fileId, string name, FileStatus status = FileStatus.Update, string path = "")
