@@ -6,6 +6,9 @@
  */
 #include <stdio.h>
 #include <stddef.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
 
 #define CF_UNICODETEXT 13
 
@@ -18,15 +21,27 @@ int OpenClipboard(void *hWndNewOwner) { return 1; }
 int EmptyClipboard(void) { return 1; }
 int CloseClipboard(void) { return 1; }
 
-/* hMem holds NUL-terminated UTF-16 text; it is written to xclip as UTF-8. */
+/* hMem holds NUL-terminated UTF-16 text; it is written to xclip as UTF-8. xclip takes the
+ * clipboard in a background child after it returns, so the call waits until the clipboard hands
+ * back the text, as it would at once on Windows. */
 void *SetClipboardData(unsigned int uFormat, void *hMem)
 {
     const unsigned short *text = hMem;
+    char *utf8;
+    char *back;
+    size_t length = 0;
+    size_t count;
+    int tries;
     FILE *xclip;
-    if (uFormat != CF_UNICODETEXT || text == NULL || (xclip = popen("xclip -selection clipboard -i", "w")) == NULL)
+    if (uFormat != CF_UNICODETEXT || text == NULL)
     {
         return NULL;
     }
+    for (count = 0; text[count]; count++)
+    {
+    }
+    utf8 = malloc(count * 3 + 1);
+    back = malloc(count * 3 + 2);
     for (; *text; text++)
     {
         unsigned int c = *text;
@@ -36,26 +51,57 @@ void *SetClipboardData(unsigned int uFormat, void *hMem)
         }
         if (c < 0x80)
         {
-            fputc(c, xclip);
+            utf8[length++] = c;
         }
         else if (c < 0x800)
         {
-            fputc(0xC0 | c >> 6, xclip);
-            fputc(0x80 | (c & 0x3F), xclip);
+            utf8[length++] = 0xC0 | c >> 6;
+            utf8[length++] = 0x80 | (c & 0x3F);
         }
         else if (c < 0x10000)
         {
-            fputc(0xE0 | c >> 12, xclip);
-            fputc(0x80 | (c >> 6 & 0x3F), xclip);
-            fputc(0x80 | (c & 0x3F), xclip);
+            utf8[length++] = 0xE0 | c >> 12;
+            utf8[length++] = 0x80 | (c >> 6 & 0x3F);
+            utf8[length++] = 0x80 | (c & 0x3F);
         }
         else
         {
-            fputc(0xF0 | c >> 18, xclip);
-            fputc(0x80 | (c >> 12 & 0x3F), xclip);
-            fputc(0x80 | (c >> 6 & 0x3F), xclip);
-            fputc(0x80 | (c & 0x3F), xclip);
+            utf8[length++] = 0xF0 | c >> 18;
+            utf8[length++] = 0x80 | (c >> 12 & 0x3F);
+            utf8[length++] = 0x80 | (c >> 6 & 0x3F);
+            utf8[length++] = 0x80 | (c & 0x3F);
         }
     }
-    return pclose(xclip) == 0 ? hMem : NULL;
+    if ((xclip = popen("xclip -selection clipboard -i", "w")) == NULL)
+    {
+        hMem = NULL;
+    }
+    else
+    {
+        fwrite(utf8, 1, length, xclip);
+        if (pclose(xclip) != 0)
+        {
+            hMem = NULL;
+        }
+    }
+    for (tries = 0; hMem != NULL && tries < 250; tries++)
+    {
+        if ((xclip = popen("xclip -selection clipboard -o 2>/dev/null", "r")) != NULL)
+        {
+            count = fread(back, 1, length + 1, xclip);
+            pclose(xclip);
+            if (count == length && memcmp(back, utf8, length) == 0)
+            {
+                break;
+            }
+        }
+        usleep(20000);
+    }
+    if (tries == 250)
+    {
+        hMem = NULL;
+    }
+    free(utf8);
+    free(back);
+    return hMem;
 }
