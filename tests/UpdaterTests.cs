@@ -196,7 +196,7 @@ namespace TORREBEX.Update.Tests
                             string enabled = string.Join(" ", new[] { "btnUpdate", "btnHide", "btnCancel" }.Select(b => Ui.Get<Button>(f, b).Enabled));
                             Ui.Get<Button>(f, "btnCancel").PerformClick();
                             return enabled;
-                        }, 5).Result;
+                        }).Result;
                     });
 
                     Assert.Equal(5, Assert.Throws<UpgradeException>(() => Update(updater, Path.Combine(root.Path, "app"))).ErrorNo);
