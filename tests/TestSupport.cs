@@ -36,7 +36,7 @@ namespace TORREBEX.Update.Tests
                     {
                         try
                         {
-                            if (form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => form.Visible && match(form))))
+                            if (form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => form.Visible && Shown(form) && match(form))))
                             {
                                 return (T)form.Invoke(new Func<T>(() => act(form)));
                             }
@@ -52,6 +52,16 @@ namespace TORREBEX.Update.Tests
                 }
                 throw new TimeoutException("no form");
             });
+        }
+
+        /// <summary>
+        /// mono runs an Invoke in any message pump, also in one that starts while the form is being
+        /// shown, before its Load is done; a form is shown once it has raised Shown.
+        /// </summary>
+        private static bool Shown(Form form)
+        {
+            FieldInfo shown = typeof(Form).GetField("shown_raised", BindingFlags.NonPublic | BindingFlags.Instance);
+            return shown == null || (bool)shown.GetValue(form);
         }
 
         public static Task<T> OnMessageBox<T>(Func<Form, T> act, int seconds = 40)
