@@ -58,10 +58,11 @@ namespace TORREBEX.Update.Tests
         /// mono runs an Invoke in any message pump, also in one that starts while the form is being
         /// shown, before its Load is done; a form is shown once it has raised Shown.
         /// </summary>
+        private static readonly FieldInfo shownRaised = typeof(Form).GetField("shown_raised", BindingFlags.NonPublic | BindingFlags.Instance);
+
         private static bool Shown(Form form)
         {
-            FieldInfo shown = typeof(Form).GetField("shown_raised", BindingFlags.NonPublic | BindingFlags.Instance);
-            return shown == null || (bool)shown.GetValue(form);
+            return shownRaised == null || (bool)shownRaised.GetValue(form);
         }
 
         public static Task<T> OnMessageBox<T>(Func<Form, T> act, int seconds = 40)
