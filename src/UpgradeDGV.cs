@@ -448,7 +448,7 @@ namespace TORREBEX.Update
                 this.Invoke(new Action<int>(SetCurrentRow), index);
                 return;
             }
-            DGV.CurrentCell = DGV[0, index];
+            DGV.CurrentCell = DGV[showCheckBox?0:2, index];
         }
 
         public event EventHandler DownloadFinish;
@@ -657,7 +657,7 @@ namespace TORREBEX.Update
             // does not match Color.Red here.
             if (row1.Cells[0].Style.ForeColor == Color.Red)
             {
-                return -1;
+                return row2.Cells[0].Style.ForeColor == Color.Red ? 0 : -1;
             }
             else if (row2.Cells[0].Style.ForeColor == Color.Red)
             {

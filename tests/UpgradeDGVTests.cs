@@ -137,10 +137,12 @@ namespace TORREBEX.Update.Tests
         {
             WithGrid(grid =>
             {
+                grid.UpdateColor("2", Color.Red);
                 grid.UpdateColor("3", Color.Red);
                 grid.DGV.Sort(DgvRowComparer.Instance);
 
-                Assert.Equal("3", Column(grid, "fidColumn")[0]);
+                Assert.Equal("1", Column(grid, "fidColumn")[2]);
+                Assert.Equal(0, DgvRowComparer.Instance.Compare(grid.DGV.Rows[0], grid.DGV.Rows[1]));
             });
         }
     }
