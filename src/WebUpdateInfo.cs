@@ -143,6 +143,7 @@ namespace TORREBEX.Update
                     FilePath      = String.Copy(FilePath),
                     FileSize      = FileSize,
                     FileTime      = FileTime,
+                    FileVersion   = FileVersion,
                     Status        = Status,
                     SubPath       = String.Copy(SubPath),
                     CreationTime  = CreationTime,

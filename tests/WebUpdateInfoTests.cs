@@ -10,7 +10,7 @@ namespace TORREBEX.Update.Tests
         public void FileListReadsBackWhatWasWritten()
         {
             var info = new WebUpdateInfo { UpdateMode = FileUpdateMode.Force };
-            info.Files.Add(new WebUpdateFileInfo { FileId = 1, FileName = "a.dll", FileMd5 = "AB", FileSize = 3 });
+            info.Files.Add(new WebUpdateFileInfo { FileId = 1, FileName = "a.dll", FileMd5 = "AB", FileSize = 3, FileVersion = "1.2" });
             info.Files.Add(new WebUpdateFileInfo { FileId = 2, FileName = "b.dll", SubPath = "lib\\", Status = FileStatus.Delete });
 
             string xml = WebFileUpdater.EncodeFlieList(info);
@@ -23,6 +23,7 @@ namespace TORREBEX.Update.Tests
             Assert.Equal(new[] { "a.dll", "b.dll" }, back.Files.ConvertAll(f => f.FileName));
             Assert.Equal("lib\\", back.Files[1].SubPath);
             Assert.Equal(FileStatus.Delete, back.Files[1].Status);
+            Assert.Equal("1.2", info.Files[0].Clone().FileVersion);
         }
 
         [Fact]
