@@ -589,11 +589,14 @@ namespace TORREBEX.Update
             if (CurrentFileIndex == UpdateFileCount && FailedCount > 0 && !isPaused && !isCanceld)
             {
                 //所下载的文件都遍历过后,若有失败的则排到最前面，再次重新更新
-                dgvFileList.DGV.Sort(DgvRowComparer.Instance);
                 // Reached once the last file of the pass has been reported with at least one
                 // failure and no pause or cancel; failed rows are sorted first and the view
-                // scrolls back to the top.
-                dgvFileList.DGV.FirstDisplayedScrollingRowIndex = 0;
+                // scrolls back to the top, on the UI thread.
+                this.Invoke(new Action(() =>
+                {
+                    dgvFileList.DGV.Sort(DgvRowComparer.Instance);
+                    dgvFileList.DGV.FirstDisplayedScrollingRowIndex = 0;
+                }));
                 // With retryCount 5, after the fifth retry pass retryedTime is 5, so any more
                 // failures end with Abort instead of another question.
                 if (retryedTime >= retryCount)

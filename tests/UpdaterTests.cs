@@ -159,15 +159,26 @@ namespace TORREBEX.Update.Tests
                 var results = new List<int>();
                 handler.FileUpdater.OnProgressChange += (one, all, info) => results.Add(one);
                 File.Delete(Path.Combine(root.Path, "store", "b.txt"));
+                bool sortedOffTheUiThread = false;
+                var begun = Ui.OnForm(f => f is UpdateForm, f =>
+                {
+                    DataGridView grid = ((UpdateForm)f).DGV.DGV;
+                    grid.Sorted += (s, e) => sortedOffTheUiThread |= grid.InvokeRequired;
+                    Ui.Get<Button>(f, "btnUpdate").PerformClick();
+                    return 0;
+                });
                 var failed = Ui.OnForm(f => f is UpdateForm && ((UpdateForm)f).DGV.DGV.Rows[0].Cells[0].Style.ForeColor == Color.Red,
                     f => Row((UpdateForm)f, 0));
                 var question = Ui.OnMessageBox(f => Ui.Text(f, "lblMessage"));
 
+                using (new Settings("auto_begin", null))
                 using (var updater = new Updater(handler))
                 {
                     Assert.Equal(5, Assert.Throws<UpgradeException>(() => Update(updater, Path.Combine(root.Path, "app"))).ErrorNo);
                 }
 
+                Assert.Equal(0, begun.Result);
+                Assert.False(sortedOffTheUiThread);
                 Assert.Equal("b.txt 下载失败: [-2]文件存储中没有该文件", failed.Result);
                 Assert.Equal("1 个文件更新失败，是否重新更新？(0-1)", question.Result);
                 Assert.Equal(new[] { 100, -2, -2 }, results);
