@@ -363,7 +363,7 @@ namespace TORREBEX.Update
         /// <summary>
         /// Each one-second tick lowers timeleft and rewrites the Yes label. When timeleft reaches 0
         /// it calls the Yes handler, so the dialog returns Yes without input: a countdown of 5
-        /// takes five ticks and ends showing Yes(0). Clicking No stops the timer first.
+        /// takes five ticks and ends showing Yes(0). The Yes and No handlers stop the timer first.
         /// </summary>
         private void timer_Tick(object sender, EventArgs e)
         {
@@ -642,6 +642,10 @@ namespace TORREBEX.Update
 
         private void btnYes_Click(object sender, EventArgs e)
         {
+            if (timer != null)
+            {
+                timer.Stop();
+            }
             DialogResult = DialogResult.Yes;
 
         }
@@ -764,7 +768,8 @@ namespace TORREBEX.Update
         Action _dialogShownAction;
         MessageBoxButtons _buttons;
         /// <summary>
-        /// Created only for counting-down YesNo boxes; otherwise null, which btnNo_Click checks.
+        /// Created only for counting-down YesNo boxes; otherwise null, which btnYes_Click and
+        /// btnNo_Click check.
         /// </summary>
         Timer timer;
         int countDown;

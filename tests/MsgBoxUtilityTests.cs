@@ -67,8 +67,24 @@ namespace TORREBEX.Update.Tests
         [Fact]
         public void CountdownAnswersYesAtZeroAndNoStopsIt()
         {
-            var yes = Show(() => MsgBoxUtility.ShowConfirmYesNo("m", 2), f => Ui.Text(f, "btnYes"));
+            Button yesButton = null;
+            var yes = Show(() =>
+            {
+                bool answer = MsgBoxUtility.ShowConfirmYesNo("m", 2);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (watch.ElapsedMilliseconds < 1500)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                return answer;
+            }, f =>
+            {
+                yesButton = Ui.Get<Button>(f, "btnYes");
+                return yesButton.Text;
+            });
             Assert.Equal(Tuple.Create(true, "是(2)"), yes);
+            Assert.Equal("是(0)", yesButton.Text);
 
             var no = Show(() => MsgBoxUtility.ShowErrorYesNo("m", 2), f =>
             {
