@@ -687,7 +687,11 @@ namespace TORREBEX.Update
                             // UnicodeText requires an hGlobal memory handle, which in turns requires
                             // interop. See http://support.microsoft.com/kb/168958
                             ptrWStr = Marshal.StringToHGlobalUni(lblText);
-                            SetClipboardData(CLIPBOARD_FORMAT_UNICODETEXT, ptrWStr);
+                            // 设置成功后内存归剪贴板所有, 不再释放
+                            if (SetClipboardData(CLIPBOARD_FORMAT_UNICODETEXT, ptrWStr) != IntPtr.Zero)
+                            {
+                                ptrWStr = IntPtr.Zero;
+                            }
                             CloseClipboard();
                         }
                     }

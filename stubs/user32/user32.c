@@ -23,7 +23,8 @@ int CloseClipboard(void) { return 1; }
 
 /* hMem holds NUL-terminated UTF-16 text; it is written to xclip as UTF-8. xclip takes the
  * clipboard in a background child after it returns, so the call waits until the clipboard hands
- * back the text, as it would at once on Windows. */
+ * back the text, as it would at once on Windows. On success the memory is the clipboard's, as on
+ * Windows: the stand-in frees it (mono's AllocHGlobal is malloc) once xclip holds the text. */
 void *SetClipboardData(unsigned int uFormat, void *hMem)
 {
     const unsigned short *text = hMem;
@@ -103,5 +104,9 @@ void *SetClipboardData(unsigned int uFormat, void *hMem)
     }
     free(utf8);
     free(back);
+    if (hMem != NULL)
+    {
+        free(hMem);
+    }
     return hMem;
 }
