@@ -61,8 +61,8 @@ namespace TORREBEX.Update
 
         /// <summary>
         /// Creates and owns its own T2 connection from the given config file, with a 10000 timeout.
-        /// A connect failure is logged and rethrown; on success InitT2Updater creates the file
-        /// updater.
+        /// A connect failure is logged, the connection disposed and the error rethrown; on success
+        /// InitT2Updater creates the file updater, and disposes the connection if that fails.
         /// </summary>
         public Updater(string configFile)
         {
@@ -80,16 +80,19 @@ namespace TORREBEX.Update
             {
                 strLog = string.Format("初始化T2连接失败！({0})", ex.ToShortString());
                 log.LogError(strLog, methodName);
+                t2.Dispose();
                 throw ex;
             }
             InitT2Updater();
         }
 
         /// <summary>
-        /// Releases the cached file list and disposes the connection only when ownConn is set.
+        /// Releases the cached file list, leaves the file-list event and disposes the connection
+        /// only when ownConn is set.
         /// </summary>
         public void Dispose()
         {
+            updater.OnReceiveFileList -= new OnRecvFileListEventHandler(this.updater_OnReceiveFileList);
             if (updateFileList != null)
             {
                 updateFileList.Clear();
@@ -390,6 +393,10 @@ namespace TORREBEX.Update
 
                 }
             }
+            catch (UpgradeException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 // Any failure to start is logged, shown to the user and rethrown as
@@ -515,12 +522,14 @@ namespace TORREBEX.Update
                 // wrapped in UpgradeException with KERNELEXCEPTION_DEFAULT.
                 strLog = string.Format("{0} T2 FileUpdater {1}！({2})", Properties.Resources.logInit , Properties.Resources.logFail , ex.ToShortString());
                 log.LogError(strLog, methodName);
+                t2.Dispose();
                 throw ex;
             }
             catch (Exception ex)
             {
                 strLog = string.Format("{0} T2 FileUpdater {1}！({2})", Properties.Resources.logInit,Properties.Resources.logFail ,ex.ToString());
                 log.LogError(strLog, methodName);
+                t2.Dispose();
                 throw new UpgradeException(ErrorCode.KERNELEXCEPTION_DEFAULT, strLog);
             }
         }
