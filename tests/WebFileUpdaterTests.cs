@@ -244,7 +244,9 @@ namespace TORREBEX.Update.Tests
                         Assert.True(setup.WaitForExit(60000));
                     }
                     Assert.True(running.WaitForExit(10000));
-                    Mono.WaitFor(() => File.Exists(Path.Combine(app, "log", "UpdateManager.log")));
+                    string log = Path.Combine(app, "log", "UpdateManager.log");
+                    // the manager creates the log before it writes the line: wait for the whole line
+                    Mono.WaitFor(() => File.Exists(log) && File.ReadAllText(log).EndsWith(Environment.NewLine));
                 }
                 Assert.Equal("v2", File.ReadAllText(Path.Combine(app, "sub", "b.txt")));
                 Assert.Equal("zip", File.ReadAllText(Path.Combine(app, "ICSharpCode.SharpZipLib.dll")));
