@@ -808,8 +808,8 @@ namespace TORREBEX.Update
             string mySelfConfig = mySelf + ".config";
             // Executable name read through AppconfigManager under the key "manager"; it and its
             // .config file are postponed as well.
-            string message = AppconfigManager.GetAppSetting("manager", "TORREBEX.UpdateManager.exe");
-            string messageConfig = message + ".config";
+            string manager = AppconfigManager.GetAppSetting("manager", "TORREBEX.UpdateManager.exe");
+            string managerConfig = manager + ".config";
             string sharpZipLib = "ICSharpCode.SharpZipLib.dll";
             foreach (var file in deleteFilelist)
             {
@@ -817,8 +817,8 @@ namespace TORREBEX.Update
                 // Matching compares FileName alone, exactly and case-sensitively, without SubPath.
                 if (file.FileName == mySelf
                     || file.FileName == mySelfConfig
-                    || file.FileName == message
-                    || file.FileName == messageConfig
+                    || file.FileName == manager
+                    || file.FileName == managerConfig
                     || file.FileName == sharpZipLib)
                 {
                     laterDeleteFilelist.Add(file.Clone());

@@ -344,13 +344,13 @@ namespace TORREBEX.Update
                 List<UcfProcessInfo> processInfos = ProcessHelper.GetProcessInfos();
                 foreach (Process p in processes)
                 {
-                    UcfProcessInfo updateInfo = ProcessHelper.FindProcessInfo(processInfos, p.Id);
-                    if (updateInfo != null)
+                    UcfProcessInfo processInfo = ProcessHelper.FindProcessInfo(processInfos, p.Id);
+                    if (processInfo != null)
                     {
                         try
                         {
-                            string processName = Path.GetFileNameWithoutExtension(updateInfo.ProcessName);
-                            if (processName == fileName && updateInfo.ExePath == AppExepath)
+                            string processName = Path.GetFileNameWithoutExtension(processInfo.ProcessName);
+                            if (processName == fileName && processInfo.ExePath == AppExepath)
                             {
                                 p.Kill();
                             }

@@ -691,7 +691,7 @@ namespace TORREBEX.Update
         {
             const string location = "CalcFileMd5(string filePath)";
 
-            var md5Codes        = string.Empty;
+            var tmpFilePath     = string.Empty;
             bool newFile        = false;
             FileStream fileStream = null;
 
@@ -712,9 +712,9 @@ namespace TORREBEX.Update
                 try
                 {
                     newFile = true;
-                    md5Codes = $@"{filePath}.tmp";
-                    File.Copy(filePath, md5Codes, true);
-                    fileStream = new FileStream(md5Codes, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    tmpFilePath = $@"{filePath}.tmp";
+                    File.Copy(filePath, tmpFilePath, true);
+                    fileStream = new FileStream(tmpFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 }
                 catch (Exception)
                 {
@@ -735,13 +735,13 @@ namespace TORREBEX.Update
             {
                 try
                 {
-                    if (File.Exists(md5Codes))
-                        File.Delete(md5Codes);
+                    if (File.Exists(tmpFilePath))
+                        File.Delete(tmpFilePath);
                 }
                 catch (Exception)
                 {
                     Log.LogError(
-                        Properties.Resources.WebFileUpdater_CalcFileMd5_RemoveTmpFileFail + md5Codes);
+                        Properties.Resources.WebFileUpdater_CalcFileMd5_RemoveTmpFileFail + tmpFilePath);
                 }
             }
 
