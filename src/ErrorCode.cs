@@ -1,6 +1,6 @@
 /*
- * Error numbers that Updater passes to UpgradeException, taken from UpdateErrorNo so that Updater
- * and WebFileUpdater report the same numbers.
+ * Error numbers that Updater and WebFileUpdater pass to UpgradeException, taken from
+ * UpdateErrorNo so that both report the same numbers.
  */
 namespace TORREBEX.Update
 {

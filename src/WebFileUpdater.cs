@@ -164,12 +164,12 @@ namespace TORREBEX.Update
             {
                 errorInfo = string.Format(Properties.Resources.WebFileUpdater_Update_CancelUpdate, dr.GetType().Name, dr);
                 Log.LogWarn(errorInfo, location);
-                throw new UpgradeException(1, errorInfo);
+                throw new UpgradeException(ErrorCode.UPDATEEXCEPTION_CANCEL, errorInfo);
             }
 
             errorInfo = string.Format(Properties.Resources.WebFileUpdater_Update_UpdateFail, dr.GetType().Name, dr);
             Log.LogError(errorInfo, location);
-            throw new UpgradeException(5, errorInfo);
+            throw new UpgradeException(ErrorCode.UPDATEEXCEPTION_UPDATE_ERROR, errorInfo);
         }
 
         public void UpdateFiles()
@@ -237,7 +237,7 @@ namespace TORREBEX.Update
                                                                     file.FileName), location);
                                                             try
                                                             {
-                                                                File.Move(upgradeFile, upgradeFile + ".C#UCF_TEMP");
+                                                                File.Move(upgradeFile, upgradeFile + "." + UpdateForm.TempFileSuffix);
                                                                 readFileSize += file.FileSize;
                                                                 allFileProcess = (100 * readFileSize) / allFileSize;
                                                                 OnProcessChanged(new ProgressChangedEventArgs(file.FileId,
@@ -462,7 +462,7 @@ namespace TORREBEX.Update
                     string errorMsg = string.Format(Properties.Resources.WebFileUpdater_Restart_startUpdateManagerFail,
                                                     umName);
                     Log.LogError(errorMsg, location);
-                    throw new UpgradeException(10, errorMsg);
+                    throw new UpgradeException(ErrorCode.UPDATEEXCEPTION_RESTART_ERROR, errorMsg);
                 }
             }
             catch (Exception ex)
@@ -470,7 +470,7 @@ namespace TORREBEX.Update
                 string errorMsg = string.Format(Properties.Resources.WebFileUpdater_Restart_startUpdateManagerFailWithException,
                                                 umName, ex);
                 Log.LogError(errorMsg, location);
-                throw new UpgradeException(10, errorMsg);
+                throw new UpgradeException(ErrorCode.UPDATEEXCEPTION_RESTART_ERROR, errorMsg);
             }
 
             #endregion
