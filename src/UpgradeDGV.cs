@@ -195,7 +195,7 @@ namespace TORREBEX.Update
             IsHeaderCheckBoxClicked = true;
 
             foreach (DataGridViewRow Row in DGV.Rows)
-                ((DataGridViewCheckBoxCell)Row.Cells["checkColumn"]).Value = HCheckBox.Checked;
+                Row.Cells["checkColumn"].Value = HCheckBox.Checked;
 
             DGV.RefreshEdit();
 
